@@ -8,7 +8,6 @@ using Microsoft.Build.Framework;
 using Microsoft.Build.Utilities;
 using System.Diagnostics;
 using Selbedex.AdvInstVSIntegration.ExtUtils;
-using Selbedex.AdvInstVSIntegration.FrameworkRedist;
 
 namespace Selbedex.AdvInstExtUtils
 {

@@ -5,7 +5,6 @@ using Microsoft.Build.Framework;
 using Microsoft.Build.Utilities;
 using System.IO;
 using Microsoft.Build.Execution;
-using AdvInstExtTasks;
 
 namespace Selbedex.AdvInstExtUtils
 {

@@ -87,11 +87,11 @@ namespace Selbedex.AdvInstExtUtils
                 string projectFilePath = item.ItemSpec;
 
                 Uri res = null;
-                // A relative project path is resolved against ProjectDir; the trailing backslash
+                // A relative project path is resolved against ProjectDir; the trailing separator
                 // makes the Uri treat ProjectDir as a folder, not a file to replace.
                 if (Uri.TryCreate(projectFilePath, UriKind.Absolute, out res) == false)
                 {
-                    res = new Uri(new Uri(ProjectDir + "\\"), projectFilePath);
+                    res = new Uri(new Uri(ProjectDir + Path.DirectorySeparatorChar), projectFilePath);
                     projectFilePath = res.LocalPath;
                 }
 
@@ -225,7 +225,7 @@ namespace Selbedex.AdvInstExtUtils
                 Uri tmpUri = null;
                 if (Uri.TryCreate(aProfile.PublishDir, UriKind.Absolute, out tmpUri) == false)
                 {
-                    tmpUri = new Uri(new Uri(projDir + "\\"), aProfile.PublishDir);
+                    tmpUri = new Uri(new Uri(projDir + Path.DirectorySeparatorChar), aProfile.PublishDir);
                     aProfile.PublishDir = tmpUri.LocalPath;
                 }
             }

@@ -35,9 +35,9 @@ namespace Selbedex.AdvInstExtUtils
 
                 string targetPath = item.ItemSpec;
                 string projGuid = item.GetMetadata("ProjectGuid");
-                // The trailing backslash makes the Uri base a folder, so relative paths are
+                // The trailing separator makes the Uri base a folder, so relative paths are
                 // resolved inside it.
-                targetDirByProjGuid.Add(projGuid, Path.GetDirectoryName(targetPath) + "\\");
+                targetDirByProjGuid.Add(projGuid, Path.GetDirectoryName(targetPath) + Path.DirectorySeparatorChar);
             }
 
             foreach (ITaskItem item in Outputs)
@@ -54,7 +54,7 @@ namespace Selbedex.AdvInstExtUtils
                     {
                         // $(OutputPath) can be not configured to get the solution "outdir"
                         string project = item.GetMetadata("ProjectFile");
-                        currentDir = new Uri(Path.GetDirectoryName(project) + "\\");
+                        currentDir = new Uri(Path.GetDirectoryName(project) + Path.DirectorySeparatorChar);
                     }
                     else 
                     {

@@ -23,24 +23,26 @@ namespace Selbedex.AdvInstExtUtils
 
         public override bool Execute()
         {
-            Dictionary<string, ProjectInfo> projectsMap = new Dictionary<string, ProjectInfo>();
+            Dictionary<string, VsProjInfo> projectsMap = new Dictionary<string, VsProjInfo>();
             foreach (ITaskItem project in Projects)
             {
                 // Keys are full paths so they match outputs however the path was written.
                 // Duplicate projects throw, and so does a Project value that is not a GUID.
                 projectsMap.Add(
                     Path.GetFullPath(project.ItemSpec),
-                    new ProjectInfo(
-                        new Guid(project.GetMetadata("Project")),
-                        project.GetMetadata("Name"),
-                        project.GetMetadata("CreateShortcut") != false.ToString()));
+                    new VsProjInfo()
+                    {
+                        Id = new Guid(project.GetMetadata("Project")).ToString("B"),
+                        Name = project.GetMetadata("Name"),
+                        CreateShortcut = project.GetMetadata("CreateShortcut") != false.ToString()
+                    });
             }
 
             List<ITaskItem> updatedOutputs = new List<ITaskItem>();
 
             foreach (ITaskItem output in OutputFiles)
             {
-                ProjectInfo prjInfo;
+                VsProjInfo prjInfo;
 
                 string outGroup = output.GetMetadata("OutputGroup");
 

@@ -307,7 +307,7 @@ namespace Selbedex.AdvInstExtUtils.AICommands
         /// Removes every &lt;WARNING&gt;...&lt;/WARNING&gt; block, for example
         /// "a&lt;WARNING&gt;x&lt;/WARNING&gt;b" becomes "ab".
         /// </summary>
-        private string TrimWarnings(string original)
+        public static string TrimWarnings(string original)
         {
             string trimmed = original;
             while (true)

@@ -25,7 +25,7 @@ namespace Selbedex.AdvInstExtUtils.AICommands
         public static string GetLatestVerRootPath()
         {
             //first try getting it from the registry
-            string path = AIPathFromRegistry.GetLatestVerRootPath();
+            string path = Selbedex.AdvInstVSIntegration.ExtUtils.AIPathFromRegistry.GetLatestVerRootPath();
             // GetLatestVerRootPath can return an empty string, for which Directory.Exists is
             // false.
             if (Directory.Exists(path))

@@ -5,6 +5,7 @@ using Selbedex.AdvInstExtUtils.AICommands;
 using System.Text;
 using Selbedex.AdvInstProjectEditor.DataAccess;
 using System.Linq;
+using AIPathFromRegistry = Selbedex.AdvInstVSIntegration.ExtUtils.AIPathFromRegistry;
 
 namespace Selbedex.AdvInstExtUtils.Core
 {
@@ -64,7 +65,7 @@ namespace Selbedex.AdvInstExtUtils.Core
 
         private string GetAicOutputFromAip(string aAipFilePath, List<string> aCommands)
         {
-            var aicFile = AiUtils.CreateAicFile(aCommands);
+            var aicFile = CreateAicFile(aCommands);
             string cmds = string.Format("/execute \"{0}\" \"{1}\"", aAipFilePath, aicFile);
             return GetCommandOutput(cmds, aAipFilePath);
         }
@@ -331,7 +332,7 @@ namespace Selbedex.AdvInstExtUtils.Core
                 // Warnings are trimmed before searching, and text up to and including the echoed
                 // command name is dropped so only the value remains; any failure yields an empty
                 // string instead of an exception.
-                var cmdOutput = AiOutputTools.TrimWarnings(GetAicOutputFromAip(aAip, CMD_AIP_CONTENT));
+                var cmdOutput = Execute.TrimWarnings(GetAicOutputFromAip(aAip, CMD_AIP_CONTENT));
                 int aipIdx = cmdOutput.IndexOf(CMD_AIP_CONTENT);
                 if (aipIdx != -1)
                 {

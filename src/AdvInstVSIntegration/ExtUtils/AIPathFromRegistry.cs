@@ -5,6 +5,7 @@ using System.Xml;
 using System.Linq;
 
 using Microsoft.Win32;
+using Selbedex.AdvInstProjectEditor.DataAccess;
 
 namespace Selbedex.AdvInstVSIntegration.ExtUtils
 {
