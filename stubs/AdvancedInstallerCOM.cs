@@ -16,6 +16,7 @@ namespace Selbedex.AdvInstExtUtils.Core.COM
         public const string kProjectVersion = "24.2";
         public static readonly string[] kLanguages = { "en", "de", "fr", "es", "it", "ja", "ro" };
         private static readonly string[] kMsiBuildTypes = { "0", "1", "6" };
+        private static readonly string[] kShortcutGroups = { "PrimaryOutput", "PublishOutput" };
         private const string kUwpBuildType = "7";
         private const string kUwpBuildName = "BuildUwpAppX";
 
@@ -262,7 +263,8 @@ namespace Selbedex.AdvInstExtUtils.Core.COM
 
         /// <summary>
         /// Lists, for each build of aBuildsList (every build when it is empty), the files it would
-        /// package and the shortcuts it would create; a missing file is reported as a warning.
+        /// package and the shortcuts to the primary outputs it would create; a missing file is
+        /// reported as a warning.
         /// </summary>
         public string Build(string aBuildsList, bool aRebuild)
         {
@@ -288,7 +290,7 @@ namespace Selbedex.AdvInstExtUtils.Core.COM
                     }
 
                     string shortcutTarget = files.FirstOrDefault(f => Path.GetFileNameWithoutExtension(f) == Attr(group, "ProjectName"));
-                    if ((bool)group.Attribute("CreateShortcut") && shortcutTarget != null)
+                    if ((bool)group.Attribute("CreateShortcut") && kShortcutGroups.Contains(Attr(group, "Name")) && shortcutTarget != null)
                     {
                         report.AppendLine($"  Shortcut \"{Attr(group, "ProjectName")}\" in \"{Attr(build, "SHORTCUTDIR")}\" to \"{shortcutTarget}\"");
                     }

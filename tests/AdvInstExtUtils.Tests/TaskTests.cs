@@ -190,5 +190,65 @@ EndGlobal
                 Path.Combine(advinst, "readme.txt") + "|ContentOutput|{U}",
             }, outputs);
         }
+
+        [Fact]
+        public void AdvInst_SendsTheOutputGroupsAndBuildsTheProject()
+        {
+            string dir = TestEnv.NewDir();
+            foreach (string file in new[] { "App/App.dll", "App/Lib.dll", "Pub/bin/Svc.dll", "Pub/publish/Svc.dll", "Pub/publish/Svc.deps.json" })
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(dir, file)));
+                File.WriteAllText(Path.Combine(dir, file), file);
+            }
+
+            File.WriteAllText(Path.Combine(dir, "Setup.aip"), "<DOCUMENT version=\"24.2\"><BUILD Name=\"Debug\" Type=\"0\" SHORTCUTDIR=\"[ProgramMenuFolder]\" /></DOCUMENT>");
+            string output = TestEnv.MSBuild(dir, @"<ItemGroup>
+  <O Include=""$(MSBuildProjectDirectory)/App/App.dll"" OutputGroup=""PrimaryOutput"" ProjectGuid=""{A}"" ProjectName=""App"" CreateShortcut=""True"" />
+  <O Include=""$(MSBuildProjectDirectory)/App/Lib.dll"" OutputGroup=""References"" ProjectGuid=""{A}"" ProjectName=""App"" CreateShortcut=""True"" />
+  <O Include=""$(MSBuildProjectDirectory)/Pub/bin/Svc.dll"" OutputGroup=""TargetPath"" ProjectGuid=""{S}"" ProjectName=""Svc"" CreateShortcut=""False"" />
+  <O Include=""$(MSBuildProjectDirectory)/Pub/publish/Svc.dll"" OutputGroup=""PublishOutput"" ProjectGuid=""{S}"" ProjectName=""Svc"" CreateShortcut=""False"" />
+  <O Include=""$(MSBuildProjectDirectory)/Pub/publish/Svc.deps.json"" OutputGroup=""PublishOutput"" ProjectGuid=""{S}"" ProjectName=""Svc"" CreateShortcut=""False"" />
+</ItemGroup>
+<Target Name=""Build"">
+  <AdvInst Project=""Setup.aip"" Configuration=""Debug"" OutputGroups=""@(O)"" OutputDir=""$(MSBuildProjectDirectory)/out"" PackageName=""Setup.msi"" AdvinstRoot=""" + TestEnv.ToolRoot + @""" />
+</Target>");
+
+            string app = Path.Combine(dir, "App"), pub = Path.Combine(dir, "Pub", "publish");
+            string[] expected =
+            {
+                $"UpdateVsOutputGroup -project_id \"{{A}}\" -project_name \"App\" -output_group \"PrimaryOutput\" -outputs \"{app}/App.dll\" -createshortcut",
+                $"UpdateVsOutputGroup -project_id \"{{A}}\" -project_name \"App\" -output_group \"References\" -outputs \"{app}/Lib.dll\" -createshortcut",
+                $"UpdateVsOutputGroup -project_id \"{{S}}\" -project_name \"Svc\" -output_group \"PrimaryOutput\" -outputs \"{pub}/Svc.dll\"",
+                $"UpdateVsOutputGroup -project_id \"{{S}}\" -project_name \"Svc\" -output_group \"PublishOutput\" -outputs \"{pub}/Svc.dll|{pub}/Svc.deps.json\"",
+                "RemVsOutputGroup -project_id \"{S}\" -output_group \"PrimaryOutput\"",
+                $"SetOutputLocation -buildname \"Debug\" -path \"{dir}/out\"",
+                "SetPackageName \"Setup.msi\" -buildname \"Debug\"",
+                "build -buildslist Debug -drop_content",
+                $"Building \"Debug\" into \"{dir}/out/Setup.msi\"",
+                $"  PrimaryOutput: {app}/App.dll",
+                $"  Shortcut \"App\" in \"[ProgramMenuFolder]\" to \"{app}/App.dll\"",
+                $"  References: {app}/Lib.dll",
+                $"  PublishOutput: {pub}/Svc.dll",
+                $"  PublishOutput: {pub}/Svc.deps.json",
+                "Build \"Debug\" finished.",
+            };
+            Assert.Equal(expected, output.Split('\n').Select(l => l.TrimEnd('\r')).SkipWhile(l => !l.Contains("UpdateVsOutputGroup"))
+                .Select(l => l.Replace("[ADV_INST] ", "").Substring(2)).Take(expected.Length));
+        }
+
+        [Fact]
+        public void AdvInst_FailsOnAMissingOutputWithoutTheToolAndLogsTheToolsFailure()
+        {
+            string dir = TestEnv.NewDir();
+            File.WriteAllText(Path.Combine(dir, "NotAProject.aip"), "<NOTAPROJECT />");
+            string output = TestEnv.MSBuild(dir, @"<Target Name=""Build"">
+  <AdvInst Project=""NotAProject.aip"" OutputGroups=""missing.dll"" AdvinstRoot=""" + TestEnv.ToolRoot + @""" ContinueOnError=""true"" />
+  <AdvInst Project=""NotAProject.aip"" AdvinstRoot=""" + TestEnv.ToolRoot + @""" />
+</Target>", false);
+
+            Assert.Contains("warning : [ADV_INST] \"missing.dll\" does not exist.", output);
+            Assert.Single(output.Split('\n'), l => l.Contains("Advinst exe path"));
+            Assert.Matches("error : AiCommandLineException: Invalid process execution .*AdvancedInstaller.com\" - Aip File .*NotAProject.aip\" Arguments/Commands \"build -drop_content\" Return code \"1\"", output);
+        }
     }
 }
