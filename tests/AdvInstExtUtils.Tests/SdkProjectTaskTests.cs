@@ -6,7 +6,7 @@ using Xunit;
 namespace AdvInstExtUtils.Tests
 {
     /// <summary>
-    /// A restored console project that uses a NuGet package, shared by the tasks that load or build it.
+    /// A built console project that uses a NuGet package, shared by the tasks that load or build it.
     /// </summary>
     public class SdkProjectFixture
     {
@@ -22,8 +22,8 @@ namespace AdvInstExtUtils.Tests
             File.WriteAllText(Path.Combine(Dir, "App", "Program.cs"), "System.Console.WriteLine(Newtonsoft.Json.JsonConvert.SerializeObject(1));");
             File.WriteAllText(Path.Combine(Dir, "App", "Properties", "PublishProfiles", "Folder.pubxml"),
                 "<Project><PropertyGroup><PublishProtocol>FileSystem</PublishProtocol><PublishDir>../pub/$(Configuration)/</PublishDir></PropertyGroup></Project>");
-            var restore = TestEnv.Run("dotnet", "restore App/App.csproj", Dir);
-            Assert.True(restore.ExitCode == 0, restore.Output);
+            var build = TestEnv.Run("dotnet", "build App/App.csproj", Dir);
+            Assert.True(build.ExitCode == 0, build.Output);
         }
     }
 
@@ -68,6 +68,7 @@ namespace AdvInstExtUtils.Tests
 
             var symbols = TestEnv.Outputs(output).Single();
             Assert.Equal("App.pdb", Path.GetFileName(symbols[0]));
+            Assert.True(File.Exists(symbols[0]));
             Assert.Equal("/setup/Setup.aiproj", symbols[1]);
         }
 
