@@ -13,8 +13,8 @@ namespace Selbedex.AdvInstExtUtils.Core.COM
 {
     public class AdvancedInstallerCOM : IAdvancedInstallerCOM
     {
-        public const string kProjectVersion = "24.2";
-        public static readonly string[] kLanguages = { "en", "de", "fr", "es", "it", "ja", "ro" };
+        private const string kProjectVersion = "24.2";
+        private static readonly string[] kLanguages = { "en", "de", "fr", "es", "it", "ja", "ro" };
         private static readonly string[] kMsiBuildTypes = { "0", "1", "6" };
         private static readonly string[] kShortcutGroups = { "PrimaryOutput", "PublishOutput" };
         private const string kUwpBuildType = "7";
