@@ -149,7 +149,7 @@ namespace Selbedex.AdvInstExtUtils
                     targetGroup = "SymbolsOutput";
                   }
                   else if (Path.GetDirectoryName(achievedFile) == detectionTargetDir
-                    && Path.GetFileNameWithoutExtension(projectFileName) == Path.GetFileNameWithoutExtension(achievedFile))
+                    && projectFileName == Path.GetFileNameWithoutExtension(achievedFile))
                   {
                     targetGroup = "PrimaryOutput";
                   }
@@ -361,7 +361,7 @@ namespace Selbedex.AdvInstExtUtils
               if (!Directory.Exists(destinationFolder))
                 Directory.CreateDirectory(destinationFolder);
 
-              File.Copy(sourcePath, destinationPath);
+              File.Copy(sourcePath, destinationPath, true);
             }
           }
         }

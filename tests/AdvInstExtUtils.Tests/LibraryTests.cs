@@ -108,11 +108,15 @@ namespace AdvInstExtUtils.Tests
         [Fact]
         public void CreateBuild_AddsTheBuildAndReadsItBack()
         {
-            RawBuildData build = mCore.CreateBuild(mAip, "Release", 0, new List<SaveActions>(), new List<AdvInstVsProject>(), "", new RawData());
+            RawBuildData build = mCore.CreateBuild(mAip, "DefaultBuild2", 0, new List<SaveActions>(), new List<AdvInstVsProject>(), "", new RawData());
 
-            Assert.Equal("Release", build.mBuildName);
+            Assert.Equal("DefaultBuild2", build.mBuildName);
             Assert.Equal(@"[ProgramFilesFolder][Manufacturer]\[ProductName]", build.mAppDir);
-            Assert.Equal(2, mCore.LoadData(mAip, new Dictionary<string, int> { { "DefaultBuild", 0 }, { "Release", 0 } }).mBuilds.Count);
+            XElement aip = XElement.Load(mAip);
+            aip.Elements("BUILD").Last().SetAttributeValue("APPDIR", "[AppDataFolder]Two");
+            aip.Save(mAip);
+            RawData data = mCore.LoadData(mAip, new Dictionary<string, int> { { "DefaultBuild", 0 }, { "DefaultBuild2", 0 } });
+            Assert.Equal(new[] { @"[ProgramFilesFolder][Manufacturer]\[ProductName]", "[AppDataFolder]Two" }, data.mBuilds.Select(b => b.mAppDir));
         }
 
         [Fact]

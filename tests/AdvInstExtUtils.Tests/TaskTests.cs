@@ -151,23 +151,24 @@ EndGlobal
         {
             string dir = TestEnv.NewDir();
             string bin = Path.Combine(dir, "Uwp", "bin");
-            Directory.CreateDirectory(bin);
-            File.WriteAllText(Path.Combine(dir, "Uwp", "Uwp.csproj"), @"<Project>
+            Directory.CreateDirectory(Path.Combine(bin, "Assets"));
+            File.WriteAllText(Path.Combine(dir, "Uwp", "Uwp.Dotted.csproj"), @"<Project>
   <PropertyGroup><ProjectTypeGuids>{A5A43C5B-DE2A-4C0C-9213-0A381AF9435A};{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}</ProjectTypeGuids></PropertyGroup>
-  <ItemGroup><Content Include=""logo.png"" TargetPath=""Assets/logo.png"" /></ItemGroup>
+  <ItemGroup><Content Include=""logo.txt"" TargetPath=""Assets/logo.txt"" /><Content Include=""readme.txt"" TargetPath=""Assets/readme.txt"" /></ItemGroup>
   <Target Name=""ContentFilesProjectOutputGroup"" Returns=""@(Content->'%(FullPath)')"" />
 </Project>");
-            File.WriteAllText(Path.Combine(dir, "Uwp", "logo.png"), "png");
+            File.WriteAllText(Path.Combine(dir, "Uwp", "logo.txt"), "logo");
+            File.WriteAllText(Path.Combine(dir, "Uwp", "readme.txt"), "readme");
             File.WriteAllText(Path.Combine(dir, "Plain.csproj"), "<Project />");
-            foreach (string file in new[] { "Uwp.dll", "Uwp.pdb", "Dep.dll", "Uwp.pri", "readme.txt" })
+            foreach (string file in new[] { "Uwp.Dotted.dll", "Uwp.Dotted.pdb", "Dep.dll", "Uwp.Dotted.pri", "Assets/logo.txt" })
             {
                 File.WriteAllText(Path.Combine(bin, file), file);
             }
 
             string output = TestEnv.MSBuild(dir, @"<ItemGroup>
-  <PR Include=""$(MSBuildProjectDirectory)/Uwp/Uwp.csproj"" Project=""{U}"" Name=""Uwp"" Configuration=""Debug"" />
+  <PR Include=""$(MSBuildProjectDirectory)/Uwp/Uwp.Dotted.csproj"" Project=""{U}"" Name=""Uwp"" Configuration=""Debug"" />
   <PR Include=""$(MSBuildProjectDirectory)/Plain.csproj"" Project=""{P}"" Name=""Plain"" Configuration=""Debug"" />
-  <TP Include=""$(MSBuildProjectDirectory)/Uwp/bin/Uwp.dll"" Project=""{U}"" />
+  <TP Include=""$(MSBuildProjectDirectory)/Uwp/bin/Uwp.Dotted.dll"" Project=""{U}"" />
   <TP Include=""$(MSBuildProjectDirectory)/Uwp/bin/Dep.dll"" Project=""{P}"" />
 </ItemGroup>
 <Target Name=""Build"">
@@ -182,13 +183,14 @@ EndGlobal
             var outputs = TestEnv.Outputs(output).Select(o => string.Join("|", o)).OrderBy(o => o, StringComparer.Ordinal).ToList();
             Assert.Equal(new[]
             {
-                Path.Combine(advinst, "Assets/logo.png") + "|ContentOutput|{U}",
+                Path.Combine(advinst, "Assets/logo.txt") + "|ContentOutput|{U}",
+                Path.Combine(advinst, "Assets/readme.txt") + "|ContentOutput|{U}",
                 Path.Combine(advinst, "Dep.dll") + "|References|{U}",
-                Path.Combine(advinst, "Uwp.dll") + "|PrimaryOutput|{U}",
-                Path.Combine(advinst, "Uwp.dll") + "|TargetPath|{U}",
-                Path.Combine(advinst, "Uwp.pdb") + "|SymbolsOutput|{U}",
-                Path.Combine(advinst, "readme.txt") + "|ContentOutput|{U}",
+                Path.Combine(advinst, "Uwp.Dotted.dll") + "|PrimaryOutput|{U}",
+                Path.Combine(advinst, "Uwp.Dotted.dll") + "|TargetPath|{U}",
+                Path.Combine(advinst, "Uwp.Dotted.pdb") + "|SymbolsOutput|{U}",
             }, outputs);
+            Assert.DoesNotContain("Unable to collect", output);
         }
 
         [Fact]

@@ -288,7 +288,7 @@ namespace Selbedex.AdvInstExtUtils.Core
 
             // The indexer throws KeyNotFoundException if aCmdsRawData holds a matching key that
             // the read map lacks.
-            foreach(var infoCmd in aCmdsRawData.Where(d =>d.Key.Contains(emptyBuildCmd)))
+            foreach(var infoCmd in aCmdsRawData.Where(d =>d.Key.EndsWith(emptyBuildCmd)))
             {
                 readBuildsCmds[infoCmd.Key](rawBuildData, infoCmd.Value);
             }
