@@ -1,6 +1,7 @@
 // Stand-in for the installer tool's COM server: not the real tool. It keeps one project file (.aip) in
-// memory, stores what the commands set and reads it back. A build lists the files it would package and
-// writes no package. It never grants a licence.
+// memory, stores what the commands set and reads it back; as the COM server, it writes each change to
+// the loaded .aip at once. A build lists the files it would package and writes no package. It never
+// grants a licence.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,9 +20,20 @@ namespace Selbedex.AdvInstExtUtils.Core.COM
         private static readonly string[] kShortcutGroups = { "PrimaryOutput", "PublishOutput" };
         private const string kUwpBuildType = "7";
         private const string kUwpBuildName = "BuildUwpAppX";
+        private const string kAllBuilds = "All";
 
+        private readonly bool mSavesEachChange;
         private string mAipFilePath;
         private XElement mDocument;
+
+        /// <summary>
+        /// The COM server, whose client calls no save, writes each change to the loaded .aip; the command
+        /// line passes false and saves on its Save command.
+        /// </summary>
+        public AdvancedInstallerCOM(bool aSavesEachChange = true)
+        {
+            mSavesEachChange = aSavesEachChange;
+        }
 
         private XElement Document
         {
@@ -40,6 +52,10 @@ namespace Selbedex.AdvInstExtUtils.Core.COM
 
             mDocument = document;
             mAipFilePath = Path.GetFullPath(aAipFilePath);
+            if (mSavesEachChange)
+            {
+                document.Changed += (aSender, aArgs) => Save();
+            }
         }
 
         public void Save()
@@ -48,7 +64,8 @@ namespace Selbedex.AdvInstExtUtils.Core.COM
         }
 
         /// <summary>
-        /// aProjectType and aLanguage come as "-type T" and "-lang L", or empty for the defaults.
+        /// Writes the new project; the loaded project stays loaded. aProjectType and aLanguage come as
+        /// "-type T" and "-lang L", or empty for the defaults.
         /// </summary>
         public void NewProject(string aAipFilePath, string aProjectType, string aLanguage, bool aOverwrite)
         {
@@ -63,15 +80,16 @@ namespace Selbedex.AdvInstExtUtils.Core.COM
                 throw new ArgumentException($"Unknown language \"{language}\".");
             }
 
-            mDocument = new XElement("DOCUMENT", new XAttribute("version", kProjectVersion),
+            AdvancedInstallerCOM project = new AdvancedInstallerCOM(false);
+            project.mDocument = new XElement("DOCUMENT", new XAttribute("version", kProjectVersion),
                 new XAttribute("type", SwitchValue(aProjectType, "-type", "professional")), new XAttribute("lang", language));
-            mAipFilePath = Path.GetFullPath(aAipFilePath);
-            SetProperty("ProductName", Path.GetFileNameWithoutExtension(aAipFilePath));
-            SetProperty("ProductVersion", "1.0.0");
-            SetProperty("ProductCode", Guid.NewGuid().ToString("B").ToUpperInvariant());
-            SetProperty("UpgradeCode", Guid.NewGuid().ToString("B").ToUpperInvariant());
-            AddBuild("DefaultBuild", "0");
-            Save();
+            project.mAipFilePath = Path.GetFullPath(aAipFilePath);
+            project.SetProperty("ProductName", Path.GetFileNameWithoutExtension(aAipFilePath));
+            project.SetProperty("ProductVersion", "1.0.0");
+            project.SetProperty("ProductCode", Guid.NewGuid().ToString("B").ToUpperInvariant());
+            project.SetProperty("UpgradeCode", Guid.NewGuid().ToString("B").ToUpperInvariant());
+            project.AddBuild("DefaultBuild", "0");
+            project.Save();
         }
 
         /// <summary>
@@ -86,6 +104,7 @@ namespace Selbedex.AdvInstExtUtils.Core.COM
             }
 
             NewProject(aAipFilePath, aProjectType, aLanguage, aOverwrite);
+            LoadProject(aAipFilePath);
             ImportUwpAppx(aSourceFile, Path.Combine(Path.GetDirectoryName(mAipFilePath), Path.GetFileNameWithoutExtension(aSourceFile)));
             Save();
         }
@@ -226,7 +245,7 @@ namespace Selbedex.AdvInstExtUtils.Core.COM
         }
 
         /// <summary>
-        /// Sets an APPDIR or SHORTCUTDIR of a build, or of every build for an empty name.
+        /// Sets an APPDIR or SHORTCUTDIR of a build, or of every build for an empty name or "All".
         /// </summary>
         public void SetBuildProperty(string aBuildName, string aName, string aValue)
         {
@@ -262,14 +281,13 @@ namespace Selbedex.AdvInstExtUtils.Core.COM
         }
 
         /// <summary>
-        /// Lists, for each build of aBuildsList (every build when it is empty), the files it would
+        /// Lists, for each build of aBuildsList (every build when it is empty or "All"), the files it would
         /// package and the shortcuts to the primary outputs it would create; a missing file is
         /// reported as a warning.
         /// </summary>
         public string Build(string aBuildsList, bool aRebuild)
         {
-            List<XElement> builds = string.IsNullOrEmpty(aBuildsList) ? Document.Elements("BUILD").ToList()
-                : aBuildsList.Split(',', ';').Select(b => GetBuild(b.Trim())).ToList();
+            List<XElement> builds = (aBuildsList ?? string.Empty).Split(',', ';').SelectMany(b => GetBuilds(b.Trim())).ToList();
             string projectName = Path.GetFileNameWithoutExtension(mAipFilePath);
             StringBuilder report = new StringBuilder();
 
@@ -393,7 +411,7 @@ namespace Selbedex.AdvInstExtUtils.Core.COM
 
         private List<XElement> GetBuilds(string aBuildName)
         {
-            return string.IsNullOrEmpty(aBuildName) ? Document.Elements("BUILD").ToList() : new List<XElement> { GetBuild(aBuildName) };
+            return string.IsNullOrEmpty(aBuildName) || aBuildName == kAllBuilds ? Document.Elements("BUILD").ToList() : new List<XElement> { GetBuild(aBuildName) };
         }
 
         private IEnumerable<XElement> ProjectGroups(string aProjectId)

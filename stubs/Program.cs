@@ -14,7 +14,7 @@ namespace Selbedex.AdvInstExtUtils.Core.COM
 
         public static int Main(string[] aArgs)
         {
-            AdvancedInstallerCOM tool = new AdvancedInstallerCOM();
+            AdvancedInstallerCOM tool = new AdvancedInstallerCOM(false);
             List<string> values = new List<string>();
             Dictionary<string, string> switches = ParseSwitches(aArgs.Skip(1).ToList(), values);
             try

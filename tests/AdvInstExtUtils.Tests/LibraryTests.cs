@@ -206,15 +206,19 @@ namespace AdvInstExtUtils.Tests
         }
 
         [Fact]
-        public void SaveAipData_ThenLoadData()
+        public void SaveAipData_ThenLoadData_FromTheFile_AfterANewProject()
         {
             RawData data = mCore.LoadData(mAip, kDefaultBuild);
             data.mProductName = "Shop";
             mCore.SaveAipData(mAip, new List<SaveActions>(), Projects(mFile), "", data);
+            mCore.NewProject(Path.Combine(mDir, "Other.aip"), "", "en", true);
 
-            RawData saved = mCore.LoadData(mAip, kDefaultBuild);
-            Assert.Equal("Shop", saved.mProductName);
-            Assert.Equal(mFile, saved.mBuilds[0].mFiles);
+            foreach (IAdvInstCore reader in new IAdvInstCore[] { mCore, new AiCommandLine() })
+            {
+                RawData saved = reader.LoadData(mAip, kDefaultBuild);
+                Assert.Equal("Shop", saved.mProductName);
+                Assert.Equal(mFile, saved.mBuilds[0].mFiles);
+            }
         }
 
         [Fact]
@@ -229,11 +233,15 @@ namespace AdvInstExtUtils.Tests
         }
 
         [Fact]
-        public void ExecuteTasks_SendsTheGroupsBeforeTheBuild()
+        public void ExecuteTasks_SendsTheGroupsBeforeTheBuild_OfOneOrAllBuilds()
         {
             Assert.Equal("", mCore.ExecuteTasks(Projects(mFile), mAip, "DefaultBuild", Path.Combine(mDir, "out"), false));
 
             Assert.Equal(mFile, mCore.UpdateOutputFiles(mAip, new List<AdvInstVsProject>(), "", new List<string> { "DefaultBuild" })["DefaultBuild"]);
+            mCore.CreateBuild(mAip, "Release", 0, new List<SaveActions>(), new List<AdvInstVsProject>(), "", new RawData());
+            Assert.Equal("", mCore.ExecuteTasks(Projects(mFile), mAip, "All", Path.Combine(mDir, "all"), false));
+            Assert.Equal(new[] { Path.Combine(mDir, "all"), Path.Combine(mDir, "all") },
+                XElement.Load(mAip).Elements("BUILD").Select(b => (string)b.Attribute("OutputLocation")));
         }
 
         [Fact]
