@@ -154,6 +154,14 @@ namespace Selbedex.AdvInstExtUtils
         {
           if (group.Key == "TargetPath") //"PrimaryOutput"
             continue;
+
+          // This comes before the PublishOutput update, so the old PrimaryOutput group is removed
+          // and the publish file sent as PrimaryOutput below is kept.
+          if (group.Key == "PublishOutput")
+          {
+            var removeOutputGroup = string.Format("RemVsOutputGroup -project_id \"{0}\" -output_group \"{1}\"", project.Id, "PrimaryOutput");
+            aCmdLines.Add(removeOutputGroup);
+          }
           // For a published project, the publish file whose name without extension matches the
           // TargetPath name (case-insensitive) is sent as PrimaryOutput first. For example,
           // bin\App.exe matches publish\App.dll.
@@ -180,14 +188,6 @@ namespace Selbedex.AdvInstExtUtils
             updateVSGroupStatement += " -createshortcut";
 
           aCmdLines.Add(updateVSGroupStatement);
-
-          // This comes after the PublishOutput update, so the PrimaryOutput group added above is
-          // removed again later in the same script.
-          if (group.Key == "PublishOutput")
-          {
-            var removeOutputGroup = string.Format("RemVsOutputGroup -project_id \"{0}\" -output_group \"{1}\"", project.Id, "PrimaryOutput");
-            aCmdLines.Add(removeOutputGroup);
-          }
         }
       }
 
@@ -221,7 +221,7 @@ namespace Selbedex.AdvInstExtUtils
       if (!string.IsNullOrEmpty(configuration) && configuration != "All")
       {
         buildCmd += " ";
-        buildCmd += string.Format(@"-buildslist {0}", configuration);
+        buildCmd += string.Format("-buildslist \"{0}\"", configuration);
       }
       buildCmd += " -drop_content"; // to be sure the binaries are always up-to-date
       aCmdLines.Add(buildCmd);
@@ -259,7 +259,15 @@ namespace Selbedex.AdvInstExtUtils
                                                                                             aAiRootPath,
                                                                                             AICommands.AICmndBase.ApplicationType.Com);
       string xOutput;
-      int xRetCode = xCmd.Execute(out xOutput);
+      int xRetCode;
+      try
+      {
+        xRetCode = xCmd.Execute(out xOutput);
+      }
+      finally
+      {
+        File.Delete(aAicFile);
+      }
       if (xRetCode == 0)
       {
         return xOutput;
@@ -270,7 +278,7 @@ namespace Selbedex.AdvInstExtUtils
 
     private string CreateAicFile(List<string> aCommands)
     {
-      // Each call creates a new temp file, and this code never deletes it.
+      // Each call creates a new temp file, which ExecuteAic deletes once the tool has run.
       string aAicFilePath = Path.GetTempFileName();
       using (StreamWriter aWriter = new StreamWriter(aAicFilePath, false, Encoding.Unicode))
       {

@@ -346,7 +346,8 @@ namespace Selbedex.AdvInstExtUtils
       {
         // build request for content files
         BuildRequestData contentFilesRequest = new BuildRequestData(aProjectPath, new Dictionary<string, string>(), null, new string[] { kContentFilesTarget }, null);
-        BuildResult outputs = new BuildManager().Build(new BuildParameters(), contentFilesRequest);
+        using BuildManager contentFilesBuild = new BuildManager();
+        BuildResult outputs = contentFilesBuild.Build(new BuildParameters(), contentFilesRequest);
 
         if (outputs.ResultsByTarget.ContainsKey(kContentFilesTarget))
         {

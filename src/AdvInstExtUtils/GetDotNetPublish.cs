@@ -97,7 +97,7 @@ namespace Selbedex.AdvInstExtUtils
 
                 string projGuid = item.GetMetadata("Project");
                 // A project with no TargetPath item gets an assumed "<project
-                // dir>\<AssemblyName>.dll" output, and its project file path is recorded so later
+                // dir>\<AssemblyName>.dll" output, which is recorded as its TargetPath so later
                 // lookups by GUID succeed.
                 if (mTargetPathsByProjGuid.ContainsKey(projGuid) == false)
                 {
@@ -108,7 +108,7 @@ namespace Selbedex.AdvInstExtUtils
                     assemblyItem.SetMetadata("OutputGroup", "TargetPath");
                     assemblyItem.SetMetadata("ProjectFile", projectFilePath);
                     resultingOutput.Add(assemblyItem);
-                    mTargetPathsByProjGuid.Add(projGuid, projectFilePath);
+                    mTargetPathsByProjGuid.Add(projGuid, assemblyName);
                 }
 
                 // Detection mode skips publishing and only reports what the project maps to.
@@ -147,8 +147,9 @@ namespace Selbedex.AdvInstExtUtils
 
                     // Get a temporary publish file path
                     string tempPublishFileName = Path.GetTempFileName();
-                    // The file created by GetTempFileName keeps its .tmp name; only the .pubxml
-                    // path is written and deleted later.
+                    // The file created by GetTempFileName keeps its .tmp name, so both it and the
+                    // .pubxml path written below are deleted later.
+                    temporaryFiles.Add(tempPublishFileName);
                     tempPublishFileName = Path.ChangeExtension(tempPublishFileName, ".pubxml");
 
                     // Generate a publish profile file

@@ -31,8 +31,8 @@ namespace Selbedex.AdvInstExtUtils
 
         public override bool Execute()
         {
-            // Throws if two Projects items have the same ItemSpec.
-            Dictionary<string, ITaskItem> projFiles = Projects.ToDictionary(prj => prj.ItemSpec);
+            // A project listed twice is kept once.
+            Dictionary<string, ITaskItem> projFiles = Projects.DistinctBy(prj => prj.ItemSpec).ToDictionary(prj => prj.ItemSpec);
             List<ITaskItem> resultingSymbols = new List<ITaskItem>();
 
             foreach (ITaskItem item in References)

@@ -52,7 +52,7 @@ namespace Selbedex.AdvInstExtUtils
 
                 // project.GetProperty seems to only return project file defined properties (no profile)
                 // for idempotency we'll use ProjectCollection which allows setting Platform/Configuration global properties
-                ProjectCollection prjCollection = new ProjectCollection(globalProperties);
+                using ProjectCollection prjCollection = new ProjectCollection(globalProperties);
                 // Every pass creates a new ProjectCollection, so projects loaded with different
                 // Configuration and Platform values do not share cached state.
                 Project dotNetProj = prjCollection.LoadProject(projectSource);

@@ -73,48 +73,52 @@ namespace Selbedex.AdvInstExtUtils
                     File.WriteAllText(websiteProject, template);
                 }
 
-                BuildRequestData buildReq = new BuildRequestData
-                    (websiteProject, new Dictionary<string, string>(), null, new string[] { kDetectionTarget }, null);
-                BuildManager bm = new BuildManager();
-                BuildParameters buildParams = new BuildParameters();
-                // A separate build runs the packaging pipeline's file collection target, and its
-                // items are the files to deploy.
-                BuildResult res = bm.Build(buildParams, buildReq);
-                // For website projects, by default, the website dir is target dir 
-                // Also, no ResolvedFilesToPublish are generated for publishing
-                // publishing using the GetProjectPublishFile task will try to copy the website dir, instead of target dir-->errors
-
-                // We'll compute relative paths to "website.ItemSpec"
-                string basePath = Path.GetDirectoryName(websiteProject);
-                // Throws if the target produced no result.
-                IEnumerable<ITaskItem> websiteTargetOutputs = res.ResultsByTarget[kDetectionTarget].Items;
-                foreach (ITaskItem item in websiteTargetOutputs)
+                try
                 {
-                    // Items flagged with Exclude "True" are dropped.
-                    if (item.GetMetadata(kExcludeMetadata) == true.ToString())
-                    {
-                        continue;
-                    }
+                    BuildRequestData buildReq = new BuildRequestData
+                        (websiteProject, new Dictionary<string, string>(), null, new string[] { kDetectionTarget }, null);
+                    using BuildManager bm = new BuildManager();
+                    BuildParameters buildParams = new BuildParameters();
+                    // A separate build runs the packaging pipeline's file collection target, and its
+                    // items are the files to deploy.
+                    BuildResult res = bm.Build(buildParams, buildReq);
+                    // For website projects, by default, the website dir is target dir 
+                    // Also, no ResolvedFilesToPublish are generated for publishing
+                    // publishing using the GetProjectPublishFile task will try to copy the website dir, instead of target dir-->errors
 
-                    string destPath = item.GetMetadata(kRelativePathMetadata);
-                    string filename = Path.GetFileName(destPath);
-                    if (kIgnoreFileNames.Contains(filename))
+                    // We'll compute relative paths to "website.ItemSpec"
+                    string basePath = Path.GetDirectoryName(websiteProject);
+                    // Throws if the target produced no result.
+                    IEnumerable<ITaskItem> websiteTargetOutputs = res.ResultsByTarget[kDetectionTarget].Items;
+                    foreach (ITaskItem item in websiteTargetOutputs)
                     {
-                        continue;
-                    }
+                        // Items flagged with Exclude "True", in any letter case, are dropped.
+                        if (string.Equals(item.GetMetadata(kExcludeMetadata), true.ToString(), StringComparison.OrdinalIgnoreCase))
+                        {
+                            continue;
+                        }
 
-                    // Output paths are the deploy-relative paths joined to the project's folder.
-                    TaskItem newItem = new TaskItem(Path.Combine(basePath, destPath));
-                    newItem.SetMetadata("ProjectGuid", projectGuid);
-                    newItem.SetMetadata("ProjectName", projectName);
-                    outputs.Add(newItem);
+                        string destPath = item.GetMetadata(kRelativePathMetadata);
+                        string filename = Path.GetFileName(destPath);
+                        if (kIgnoreFileNames.Contains(filename))
+                        {
+                            continue;
+                        }
+
+                        // Output paths are the deploy-relative paths joined to the project's folder.
+                        TaskItem newItem = new TaskItem(Path.Combine(basePath, destPath));
+                        newItem.SetMetadata("ProjectGuid", projectGuid);
+                        newItem.SetMetadata("ProjectName", projectName);
+                        outputs.Add(newItem);
+                    }
                 }
-
-                // Only a generated Detect.proj is deleted. It is left behind when the build throws
-                // before this point.
-                if (websiteProject.EndsWith(kWebsiteProjectFileName))
+                finally
                 {
-                    File.Delete(websiteProject);
+                    // Only a generated Detect.proj is deleted, also when the build throws.
+                    if (websiteProject.EndsWith(kWebsiteProjectFileName))
+                    {
+                        File.Delete(websiteProject);
+                    }
                 }
             }
 

@@ -15,7 +15,7 @@ namespace Selbedex.AdvInstExtUtils
         /// </summary>
         public static List<ITaskItem> GetProjectTargetOutputs(string aProjectPath, string aTarget)
         {
-            BuildManager bm = new BuildManager();
+            using BuildManager bm = new BuildManager();
             BuildParameters buildParams = new BuildParameters(ProjectCollection.GlobalProjectCollection);
             Project project = MSBuildOutputsManager.GetProjectFromFile(aProjectPath);
             BuildRequestData req = new BuildRequestData(project.CreateProjectInstance(), new string[] { aTarget });

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Security;
 using Selbedex.AdvInstVSIntegration.ExtUtils;
 using Microsoft.Build.Evaluation;
 using Microsoft.Build.Execution;
@@ -36,7 +37,7 @@ namespace Selbedex.AdvInstExtUtils
                 bm.BeginBuild(buildParams);
 
                 string detectionProject = GetEmbeddedResourceFile(kDetectProjectTemplate);
-                detectionProject = detectionProject.Replace(kDetectProjectPathPlaceHolder, aProjectFilePath);
+                detectionProject = detectionProject.Replace(kDetectProjectPathPlaceHolder, SecurityElement.Escape(aProjectFilePath));
                 File.WriteAllText(detectProjectPath, detectionProject);
 
                 BuildRequestData req = new BuildRequestData(MSBuildOutputsManager.GetProjectFromFile(detectProjectPath).CreateProjectInstance(), new string[] { kResolveTargetName });
