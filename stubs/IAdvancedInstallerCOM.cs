@@ -20,6 +20,7 @@ namespace Selbedex.AdvInstExtUtils.Core.COM
         string GetAppdir(string aBuildName);
         string GetShortcutdir(string aBuildName);
         string ListOsLc(string aBuildName);
+        string ListSoftLc(string aBuildName);
         string GetBuildFiles(string aBuildName);
         void SetUwpAppxPlaforms(string aBuildName, string aPlatforms);
         string ListUwpAppxPlatforms(string aBuildName);

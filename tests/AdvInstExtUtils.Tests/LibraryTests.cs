@@ -86,6 +86,7 @@ namespace AdvInstExtUtils.Tests
             Assert.Equal("DefaultBuild", build.mBuildName);
             Assert.Equal(@"[ProgramFilesFolder][Manufacturer]\[ProductName]", build.mAppDir);
             Assert.Equal("[ProgramMenuFolder][ProductName]", build.mShortcutDir);
+            Assert.Equal(data, mCore.LoadData(mAip, kDefaultBuild));
         }
 
         [Fact]
@@ -132,7 +133,7 @@ namespace AdvInstExtUtils.Tests
         {
             string output = mCore.ExecuteTasks(Projects(mFile), mAip, "DefaultBuild", Path.Combine(mDir, "out"), false);
 
-            Assert.Contains("build -buildslist DefaultBuild -drop_content", output);
+            Assert.Contains("build -buildslist \"DefaultBuild\" -drop_content", output);
             Assert.Contains($"Building \"DefaultBuild\" into \"{Path.Combine(mDir, "out", "Setup.msi")}\"", output);
             Assert.Contains("  PrimaryOutput: " + mFile, output);
         }
@@ -206,12 +207,18 @@ namespace AdvInstExtUtils.Tests
         }
 
         [Fact]
-        public void SaveAipData_ThenLoadData_FromTheFile_AfterANewProject()
+        public void SaveAipData_ThenLoadData_FromTheFile_AfterAnotherInstanceLoadsAnotherProject()
         {
+            string other = Path.Combine(mDir, "Other.aip");
+            mCore.NewProject(other, "", "en", true);
+            XElement aip = XElement.Load(mAip);
+            aip.Element("BUILD").Add(new XAttribute("OsLc", "Windows 10"), new XAttribute("SoftLc", ".NET 8"));
+            aip.Save(mAip);
             RawData data = mCore.LoadData(mAip, kDefaultBuild);
+            Assert.Equal(new[] { "Windows 10", ".NET 8" }, new[] { data.mBuilds[0].mOsLC, data.mBuilds[0].mSoftLC });
             data.mProductName = "Shop";
             mCore.SaveAipData(mAip, new List<SaveActions>(), Projects(mFile), "", data);
-            mCore.NewProject(Path.Combine(mDir, "Other.aip"), "", "en", true);
+            new AiCom().LoadData(other, kDefaultBuild);
 
             foreach (IAdvInstCore reader in new IAdvInstCore[] { mCore, new AiCommandLine() })
             {
@@ -219,17 +226,20 @@ namespace AdvInstExtUtils.Tests
                 Assert.Equal("Shop", saved.mProductName);
                 Assert.Equal(mFile, saved.mBuilds[0].mFiles);
             }
+
+            Assert.Throws<FileNotFoundException>(() => mCore.LoadData(Path.Combine(mDir, "Missing.aip"), kDefaultBuild));
         }
 
         [Fact]
-        public void CreateBuild_TakesThePlatformsOfTheGivenBuilds()
+        public void CreateBuild_GivesEachGivenBuildItsOwnPlatforms()
         {
             RawData data = new RawData();
             data.mBuilds.Add(new RawBuildData("DefaultBuild", 0) { mTargetPlatforms = "x64" });
 
             RawBuildData build = mCore.CreateBuild(mAip, "Store", 7, new List<SaveActions>(), Projects(mFile), "", data);
 
-            Assert.Equal(new[] { "Store", "x64", mFile }, new[] { build.mBuildName, build.mTargetPlatforms, build.mFiles });
+            Assert.Equal(new[] { "Store", "", mFile }, new[] { build.mBuildName, build.mTargetPlatforms, build.mFiles });
+            Assert.Equal("x64", (string)XElement.Load(mAip).Element("BUILD").Attribute("Platforms"));
         }
 
         [Fact]
@@ -245,11 +255,15 @@ namespace AdvInstExtUtils.Tests
         }
 
         [Fact]
-        public void NewUwpAppxProject_ReplacesTheDefaultBuild()
+        public void NewUwpAppxProject_ReplacesTheLoadedProject()
         {
+            RawData data = mCore.LoadData(mAip, kDefaultBuild);
+            data.mProductName = "Old";
+            mCore.SaveAipData(mAip, new List<SaveActions>(), new List<AdvInstVsProject>(), "", data);
             mCore.NewUwpAppxProject(mAip, "en", true);
 
-            Assert.Equal(7, Assert.Single(mCore.LoadData(mAip, kUwpBuild).mBuilds).mBuildType);
+            RawData uwp = mCore.LoadData(mAip, kUwpBuild);
+            Assert.Equal(new[] { "Setup", "7" }, new[] { uwp.mProductName, Assert.Single(uwp.mBuilds).mBuildType.ToString() });
             Assert.Equal("False", mCore.GetAipContentType(mAip));
             Assert.Throws<ArgumentException>(() => mCore.LoadData(mAip, kDefaultBuild));
         }

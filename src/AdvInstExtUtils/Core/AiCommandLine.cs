@@ -67,7 +67,14 @@ namespace Selbedex.AdvInstExtUtils.Core
         {
             var aicFile = CreateAicFile(aCommands);
             string cmds = string.Format("/execute \"{0}\" \"{1}\"", aAipFilePath, aicFile);
-            return GetCommandOutput(cmds, aAipFilePath);
+            try
+            {
+                return GetCommandOutput(cmds, aAipFilePath);
+            }
+            finally
+            {
+                File.Delete(aicFile);
+            }
         }
         
         /// <summary>
@@ -101,7 +108,15 @@ namespace Selbedex.AdvInstExtUtils.Core
             string cmds = string.Format("/execute \"{0}\" \"{1}\"", aAipFilePath, aicFile);
             AICmndBase commandLineExe = new AICmndBase(cmds, AIPath.GetLatestVerRootPath(), AICmndBase.ApplicationType.Com);
             string strOutput;
-            int iRetCode = commandLineExe.Execute(out strOutput);
+            int iRetCode;
+            try
+            {
+                iRetCode = commandLineExe.Execute(out strOutput);
+            }
+            finally
+            {
+                File.Delete(aicFile);
+            }
             if (iRetCode != 0)
             {
                 throw new AiCommandLineException(commandLineExe.AiComPath, iRetCode, strOutput, aCommands, aAipFilePath);
@@ -559,7 +574,7 @@ namespace Selbedex.AdvInstExtUtils.Core
             if (!String.IsNullOrEmpty(aBuildName) && aBuildName != "All")
             {
                 buildCmd += " ";
-                buildCmd += "-buildslist " + aBuildName;
+                buildCmd += "-buildslist \"" + aBuildName + "\"";
             }
 
             // The -drop_content switch is added only when the version checker reports UWP import

@@ -78,14 +78,13 @@ namespace Selbedex.AdvInstExtUtils.Core
             
             OutputGroup other = (OutputGroup)obj;
 
-            // Case-insensitive, yet GetHashCode hashes the name case-sensitively, so two equal
-            // groups may hash differently in a dictionary.
+            // Case-insensitive, and GetHashCode hashes the name the same way.
             return string.Compare(Name, other.Name, true) == 0;
         }
 
         public override int GetHashCode()
         {
-            return Name.GetHashCode();
+            return StringComparer.CurrentCultureIgnoreCase.GetHashCode(Name);
         }
     }
 }

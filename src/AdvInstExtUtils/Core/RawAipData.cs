@@ -65,7 +65,7 @@ namespace Selbedex.AdvInstExtUtils.Core
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return System.HashCode.Combine(mProductName, mProductVersion);
         }
     }
 }

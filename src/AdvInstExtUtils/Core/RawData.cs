@@ -96,11 +96,7 @@ namespace Selbedex.AdvInstExtUtils.Core
                 return false;
             }
 
-            // base.Equals is reference equality, so this returns true only when aOther is this
-            // very instance; the field comparisons never change the result.
-            return base.Equals(aOther)
-
-                && this.mProductName    == other.mProductName
+            return this.mProductName    == other.mProductName
                 && this.mProductVersion == other.mProductVersion
                 && this.mProductUrl     == other.mProductUrl
                 && this.mCompanyName    == other.mCompanyName
@@ -114,11 +110,11 @@ namespace Selbedex.AdvInstExtUtils.Core
         }
 
         /// <summary>
-        /// Reference-based hash, consistent with Equals reducing to reference equality.
+        /// Hashes compared fields only, so equal instances hash alike.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return HashCode.Combine(mProductName, mProductVersion);
         }
     }
 
@@ -178,8 +174,8 @@ namespace Selbedex.AdvInstExtUtils.Core
         }
 
         /// <summary>
-        /// Compares all fields by value, but GetHashCode is reference-based, so equal instances can
-        /// hash differently.
+        /// Compares all fields by value; GetHashCode hashes compared fields only, so equal
+        /// instances hash alike.
         /// </summary>
         public override bool Equals(object aOther)
         {
@@ -202,7 +198,7 @@ namespace Selbedex.AdvInstExtUtils.Core
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return HashCode.Combine(mBuildName, mBuildType);
         }
     }
 }

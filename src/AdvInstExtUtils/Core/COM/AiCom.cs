@@ -89,11 +89,11 @@ namespace Selbedex.AdvInstExtUtils.Core.COM
         #endregion
 
         #region Fields
-        private string mCurrentAip;
+        private static string mCurrentAip;
 
         /// <summary>
         /// Static, so every AiCom instance shares one COM server and whichever project is loaded in
-        /// it, while mCurrentAip is tracked per instance.
+        /// it, and mCurrentAip, the path of that project.
         /// </summary>
         private static IAdvancedInstallerCOM mAiCore;
 
@@ -125,11 +125,10 @@ namespace Selbedex.AdvInstExtUtils.Core.COM
             this.UpdateData(aData);
             this.UpdateProjectsOutputs(aProjects, aSolution);
 
-            // Platforms are set for the new build name using each existing build's platforms in
-            // turn, so the last build in the list wins.
+            // Each existing build gets its own platforms before the new build is added.
             foreach (RawBuildData buildData in aData.mBuilds)
             {
-                mAiCore.SetUwpAppxPlaforms(aBuildName, buildData.mTargetPlatforms);                
+                mAiCore.SetUwpAppxPlaforms(buildData.mBuildName, buildData.mTargetPlatforms);                
             }
            
             mAiCore.AddBuild(aBuildName, aBuildType.ToString());
@@ -140,8 +139,7 @@ namespace Selbedex.AdvInstExtUtils.Core.COM
         }
 
         /// <summary>
-        /// aDoRebuild is not used; Build is always called with true, and the result is always
-        /// empty.
+        /// Build runs as a rebuild when aDoRebuild is true; the result is always empty.
         /// </summary>
         public string ExecuteTasks(List<AdvInstVsProject> aVsProjects, string aAipFilePath, string aBuildName,
             string aOutputDir, bool aDoRebuild)
@@ -161,7 +159,7 @@ namespace Selbedex.AdvInstExtUtils.Core.COM
 
             mAiCore.SetOutputLocation(aBuildName, aOutputDir);
 
-            mAiCore.Build(aBuildName, true);
+            mAiCore.Build(aBuildName, aDoRebuild);
 
             return string.Empty;
         }
@@ -218,6 +216,8 @@ namespace Selbedex.AdvInstExtUtils.Core.COM
             string cmdLanguage = String.IsNullOrEmpty(aLanguage) ? string.Empty : String.Format("-lang {0}", aLanguage);
 
             mAiCore.NewProject(aAipFilePath, projectType, cmdLanguage, aOverwrite);
+            // The new file may replace the loaded project, so the next call loads it again.
+            mCurrentAip = null;
         }
 
         /// <summary>
@@ -302,8 +302,7 @@ namespace Selbedex.AdvInstExtUtils.Core.COM
 
         /// <summary>
         /// The load is skipped while the same path stays current. If loading fails, the exception
-        /// is swallowed and mCurrentAip keeps its old value, so later calls run against whatever
-        /// project was loaded before.
+        /// reaches the caller and the next call loads again.
         /// </summary>
         private void EnsureProjectLoaded(string aAipFilePath)
         {
@@ -315,7 +314,10 @@ namespace Selbedex.AdvInstExtUtils.Core.COM
                     mCurrentAip = aAipFilePath;
                 }
                 catch
-                { }
+                {
+                    mCurrentAip = null;
+                    throw;
+                }
             }
         }
 
@@ -432,8 +434,7 @@ namespace Selbedex.AdvInstExtUtils.Core.COM
         }
 
         /// <summary>
-        /// mSoftLC reads the same ListOsLc value as mOsLC, and mFiles is fetched twice with the
-        /// second read kept.
+        /// mFiles is fetched twice with the second read kept.
         /// </summary>
         private RawBuildData GetBuildData(string aBuildName, int aBuildType)
         {
@@ -443,7 +444,7 @@ namespace Selbedex.AdvInstExtUtils.Core.COM
             result.mShortcutDir = mAiCore.GetShortcutdir(aBuildName);
             result.mFiles = mAiCore.GetBuildFiles(aBuildName);
             result.mOsLC = mAiCore.ListOsLc(aBuildName);
-            result.mSoftLC = mAiCore.ListOsLc(aBuildName); 
+            result.mSoftLC = mAiCore.ListSoftLc(aBuildName); 
             
             if((int)BuildTypes.UWPAPPX_TYPE == aBuildType)
             {
