@@ -179,8 +179,8 @@ namespace Selbedex.AdvInstExtUtils.AICommands
             {
                 string path = string.Empty;
 
-                // This key is not disposed on the early-return paths.
-                RegistryKey key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Selbedex\Advanced Installer\Extension for VS\");
+                // The using declaration disposes the key on every path.
+                using RegistryKey key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Selbedex\Advanced Installer\Extension for VS\");
                 if (key == null)
                 {
                     return String.Empty;
@@ -251,7 +251,11 @@ namespace Selbedex.AdvInstExtUtils.AICommands
         /// </summary>
         private static Version GetFullyDefinedVersion(string aVersion)
         {
-            Version objVersion = new Version(aVersion);
+            Version objVersion = null;
+            // A name that is not a version gives null, which matches and outranks no version.
+            if (!Version.TryParse(aVersion, out objVersion))
+                return null;
+
             return new Version(objVersion.Major != -1 ? objVersion.Major : 0,
                 objVersion.Minor != -1 ? objVersion.Minor : 0,
                 objVersion.Build != -1 ? objVersion.Build : 0,

@@ -70,9 +70,7 @@ namespace Selbedex.AdvInstExtUtils.Commands
                     System.Version latestVersion = new System.Version(0, 0, 0, 0);
                     foreach (var subKeyName in AdvInstPathKey.GetValueNames())
                     {
-                        // A value name that is not a valid version makes the Version constructor
-                        // throw, and the catch below then returns an empty string for the whole
-                        // lookup.
+                        // A value name that is not a valid version gives null and is skipped.
                         System.Version currentVersion = GetFullyDefinedVersion(subKeyName);
                         object avdInstRootPathValue = AdvInstPathKey.GetValue(subKeyName);
                         string avdInstRootPath = avdInstRootPathValue != null ? avdInstRootPathValue.ToString() : string.Empty;
@@ -190,7 +188,7 @@ namespace Selbedex.AdvInstExtUtils.Commands
             try
             {
                 string AdvinstExePath = string.Empty;
-                RegistryKey AdvinstKey =
+                using RegistryKey AdvinstKey =
                             Registry.CurrentUser.OpenSubKey(AdvInstConsts.ExtensionVsPathRegistry);
                 if (AdvinstKey == null)
                 {
@@ -209,7 +207,7 @@ namespace Selbedex.AdvInstExtUtils.Commands
                     return string.Empty;
                 }
 
-                // The key is closed only on this path; the early returns above leave it open.
+                // The using declaration also closes the key on the early returns above.
                 AdvinstKey.Close();
 
                 return AdvinstExePath;
@@ -261,7 +259,11 @@ namespace Selbedex.AdvInstExtUtils.Commands
 
         private static System.Version GetFullyDefinedVersion(string aVersion)
         {
-            System.Version currentVersion = new System.Version(aVersion);
+            System.Version currentVersion = null;
+            // A name that is not a version gives null, which matches and outranks no version.
+            if (!System.Version.TryParse(aVersion, out currentVersion))
+                return null;
+
             return new System.Version(currentVersion.Major != -1 ? currentVersion.Major : 0,
                                       currentVersion.Minor != -1 ? currentVersion.Minor : 0,
                                       currentVersion.Build != -1 ? currentVersion.Build : 0,

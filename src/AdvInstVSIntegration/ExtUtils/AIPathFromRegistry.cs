@@ -204,7 +204,7 @@ namespace Selbedex.AdvInstVSIntegration.ExtUtils
             try
             {
                 string AdvinstExePath = string.Empty;
-                RegistryKey AdvinstKey =
+                using RegistryKey AdvinstKey =
                             Registry.CurrentUser.OpenSubKey(AdvInstConsts.ExtensionVsPathRegistry);
                 if (AdvinstKey == null)
                 {
@@ -353,9 +353,10 @@ namespace Selbedex.AdvInstVSIntegration.ExtUtils
                     // - a corresponding project was migrated to another configuration;
                     // - a project is build with an unsupported version (for example 33.0);
                     // - a corrupted .aip file;
-                    if (string.IsNullOrEmpty(AdvinstRootPath))
+                    if (string.IsNullOrEmpty(AdvinstRootPath) && aVersion != GetLatestAdvinstVer())
                     {
-                        // When the requested version is missing, the newest one is used instead.
+                        // When the requested version is missing, the newest one is used instead;
+                        // the newest one itself, when its value is empty, gives an empty path.
                         AdvinstRootPath = GetLatestVerRootPath();
                     }
 
