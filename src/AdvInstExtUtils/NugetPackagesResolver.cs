@@ -25,7 +25,7 @@ namespace Selbedex.AdvInstExtUtils
 
         public static ITaskItem[] GetNugetPackagesResolved(string aProjectFilePath)
         {
-            BuildManager bm = new BuildManager();
+            using BuildManager bm = new BuildManager();
             // The detect project sits beside the real one, so relative paths in it resolve the
             // same way.
             string detectProjectPath = aProjectFilePath + ".detect";
