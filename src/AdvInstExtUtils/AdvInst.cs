@@ -74,7 +74,7 @@ namespace Selbedex.AdvInstExtUtils
 
         // ToDictionary throws on a duplicate ProjectGuid, so each project must supply at most one
         // TargetPath item.
-        mProjectTargetPaths = OutputGroups.Where<ITaskItem>(g => {return g.GetMetadata("OutputGroup") == "TargetPath"; }).ToDictionary(g => g.GetMetadata("ProjectGuid"), g => g.ItemSpec); //the aip has a resource called PRIMARYOUTPUT that contains TargetPath
+        mProjectTargetPaths = OutputGroups.Where(g => g.GetMetadata(AdvInstConsts.OutputGroupMetadata) == AdvInstConsts.OutputGrpTargetPath).ToDictionary(g => g.GetMetadata(AdvInstConsts.ProjectGuidMetadata), g => g.ItemSpec); //the aip has a resource called PRIMARYOUTPUT that contains TargetPath
 
         MSBuildOutputsManager outputGroupsManager = new MSBuildOutputsManager();
         IEnumerable<VsProjInfo> projectsOutputs = outputGroupsManager.GetProjectsOutputs(OutputGroups);
@@ -86,7 +86,7 @@ namespace Selbedex.AdvInstExtUtils
           {
             // TargetPath items are skipped here; they are only used to pick the primary output
             // from a publish group.
-            if (group.Key == "TargetPath")
+            if (group.Key == AdvInstConsts.OutputGrpTargetPath)
               continue;
 
             IEnumerable<string> outputFiles = group.Value;
@@ -140,7 +140,7 @@ namespace Selbedex.AdvInstExtUtils
       bool vShortcutCreationSupported = false;
       string exePath = String.IsNullOrEmpty(this.AdvinstRoot) ?
                        AIPathFromRegistry.GetExePathBasedOnAip(aAipFilePath)
-                       : Path.Combine(this.AdvinstRoot, @"bin\x86\", "advinst.exe");
+                       : Path.Combine(this.AdvinstRoot, AdvInstConsts.AiFixedSubPath, AdvInstConsts.AIAppExe);
       this.LogMessage("Advinst exe path: " + exePath);
 
       FileVersionInfo aAiVersion = FileVersionInfo.GetVersionInfo(exePath);
@@ -152,39 +152,39 @@ namespace Selbedex.AdvInstExtUtils
       {
         foreach (var group in project.Groups)
         {
-          if (group.Key == "TargetPath") //"PrimaryOutput"
+          if (group.Key == AdvInstConsts.OutputGrpTargetPath) //"PrimaryOutput"
             continue;
 
           // This comes before the PublishOutput update, so the old PrimaryOutput group is removed
           // and the publish file sent as PrimaryOutput below is kept.
-          if (group.Key == "PublishOutput")
+          if (group.Key == AdvInstConsts.OutputGrpPublish)
           {
-            var removeOutputGroup = string.Format("RemVsOutputGroup -project_id \"{0}\" -output_group \"{1}\"", project.Id, "PrimaryOutput");
+            var removeOutputGroup = string.Format(AdvInstConsts.AdvinstRemoveVsOutputGroupCmd, project.Id, AdvInstConsts.OutputGrpPrimary);
             aCmdLines.Add(removeOutputGroup);
           }
           // For a published project, the publish file whose name without extension matches the
           // TargetPath name (case-insensitive) is sent as PrimaryOutput first. For example,
           // bin\App.exe matches publish\App.dll.
-          if (group.Key == "PublishOutput" && mProjectTargetPaths.ContainsKey(project.Id)) //when publish profiles are enabled we need to use the vs PrimaryOutput not the PublishedOutput
+          if (group.Key == AdvInstConsts.OutputGrpPublish && mProjectTargetPaths.ContainsKey(project.Id)) //when publish profiles are enabled we need to use the vs PrimaryOutput not the PublishedOutput
           {
             string targetFilename = Path.GetFileNameWithoutExtension(mProjectTargetPaths[project.Id]);
             string primaryOutput = group.Value.FirstOrDefault(file => { return string.Equals(Path.GetFileNameWithoutExtension(file), targetFilename, StringComparison.InvariantCultureIgnoreCase); });
             if (primaryOutput != null)
             {
               var serializedOutputFile = SerializeOutputFiles(new List<string> { primaryOutput });
-              var updateStatement = string.Format("UpdateVsOutputGroup -project_id \"{0}\" -project_name \"{1}\" -output_group \"{2}\" -outputs \"{3}\"",
-                  project.Id, project.Name, "PrimaryOutput", serializedOutputFile);
+              var updateStatement = string.Format(AdvInstConsts.AdvinstUpdateVsOutputGroupCmd,
+                  project.Id, project.Name, AdvInstConsts.OutputGrpPrimary, serializedOutputFile);
               aCmdLines.Add(updateStatement);
             }
           }
 
 
           var serializedOutput = SerializeOutputFiles(group.Value);
-          var updateVSGroupStatement = string.Format("UpdateVsOutputGroup -project_id \"{0}\" -project_name \"{1}\" -output_group \"{2}\" -outputs \"{3}\"",
+          var updateVSGroupStatement = string.Format(AdvInstConsts.AdvinstUpdateVsOutputGroupCmd,
               project.Id, project.Name, group.Key, serializedOutput);
 
           // hint the projection that this project needs new shortcut (the shortcut will not be created during reprojection)
-          if (project.CreateShortcut && vShortcutCreationSupported == true)
+          if (project.CreateShortcut && vShortcutCreationSupported)
             updateVSGroupStatement += " -createshortcut";
 
           aCmdLines.Add(updateVSGroupStatement);
@@ -196,9 +196,9 @@ namespace Selbedex.AdvInstExtUtils
       {
         // "All" becomes an empty build name, which applies the setting to every build instead of a
         // single named one.
-        string cfgToSetOutputDir = configuration == "All" ? string.Empty : configuration;
+        string cfgToSetOutputDir = configuration == AdvInstConsts.DefaultCfgName ? string.Empty : configuration;
 
-        string setOuputLocStatement = string.Format("SetOutputLocation -buildname \"{0}\" -path \"{1}\"",
+        string setOuputLocStatement = string.Format(AdvInstConsts.AdvinstSetOutputCmd,
             cfgToSetOutputDir, aOutputDir);
         aCmdLines.Add(setOuputLocStatement);
       }
@@ -206,24 +206,24 @@ namespace Selbedex.AdvInstExtUtils
       // set package name
       if (!string.IsNullOrEmpty(aPackageName))
       {
-        string cfgToSetOutputDir = configuration == "All" ? string.Empty : configuration;
+        string cfgToSetOutputDir = configuration == AdvInstConsts.DefaultCfgName ? string.Empty : configuration;
 
-        string setPackageName = string.Format("SetPackageName \"{0}\" -buildname \"{1}\"",
+        string setPackageName = string.Format(AdvInstConsts.AdvinstSetPackageNameCmd,
             aPackageName, cfgToSetOutputDir);
         aCmdLines.Add(setPackageName);
       }
 
 
       // build the project
-      string buildCmd = aRebuild ? "rebuild" : "build";
+      string buildCmd = aRebuild ? AdvInstConsts.AdvinstRebuildCmd : AdvInstConsts.AdvinstBuildCmd;
       // With no configuration or "All", no -buildslist is passed and every build in the project is
       // built.
-      if (!string.IsNullOrEmpty(configuration) && configuration != "All")
+      if (!string.IsNullOrEmpty(configuration) && configuration != AdvInstConsts.DefaultCfgName)
       {
         buildCmd += " ";
         buildCmd += string.Format("-buildslist \"{0}\"", configuration);
       }
-      buildCmd += " -drop_content"; // to be sure the binaries are always up-to-date
+      buildCmd += AdvInstConsts.AdvinstCmdLineVsDebug; // to be sure the binaries are always up-to-date
       aCmdLines.Add(buildCmd);
 
 
@@ -237,7 +237,7 @@ namespace Selbedex.AdvInstExtUtils
     /// </summary>
     private string SerializeOutputFiles(IEnumerable<String> aFiles)
     {
-      return String.Join("|", aFiles);
+      return String.Join(AdvInstConsts.OutputGroupPathSep, aFiles);
     }
 
     /// <summary>
@@ -255,7 +255,7 @@ namespace Selbedex.AdvInstExtUtils
       string aAiRootPath = String.IsNullOrEmpty(this.AdvinstRoot) ?
                            AIPathFromRegistry.GetRootPathBasedOnAip(aAipFilePath) : this.AdvinstRoot;
 
-      Selbedex.AdvInstExtUtils.AICommands.AICmndBase xCmd = new AICommands.AICmndBase(aAiExeArgs,
+      AICommands.AICmndBase xCmd = new AICommands.AICmndBase(aAiExeArgs,
                                                                                             aAiRootPath,
                                                                                             AICommands.AICmndBase.ApplicationType.Com);
       string xOutput;
@@ -283,7 +283,7 @@ namespace Selbedex.AdvInstExtUtils
       using (StreamWriter aWriter = new StreamWriter(aAicFilePath, false, Encoding.Unicode))
       {
         // The ";aic" header line comes first and the file is written as UTF-16.
-        aWriter.WriteLine(";aic");
+        aWriter.WriteLine(AdvInstConsts.AicHeader);
         foreach (var xCommand in aCommands)
         {
           aWriter.WriteLine(xCommand);
@@ -296,12 +296,12 @@ namespace Selbedex.AdvInstExtUtils
 
     private void LogMessage(string aMessage)
     {
-      this.Log.LogMessage(MessageImportance.High, @"[ADV_INST] " + aMessage);
+      this.Log.LogMessage(MessageImportance.High, AdvInstConsts.AdvinstLogHeader + aMessage);
     }
 
     private void LogError(string aMessage)
     {
-      this.Log.LogError(@"[ADV_INST] " + aMessage);
+      this.Log.LogError(AdvInstConsts.AdvinstLogHeader + aMessage);
     }
 
     public const string kMsftNetProduct = @"Microsoft® .NET Framework";

@@ -66,9 +66,8 @@ namespace Selbedex.AdvInstExtUtils.AICommands
 
         public int Execute(out string aOutput)
         {
-            // This sentinel equals AdvInstConsts.GenericError and is returned when there is no
-            // process or when starting it throws.
-            int ExitCode = -10000;
+            // Returned when there is no process or when starting it throws.
+            int ExitCode = AdvInstConsts.GenericError;
             aOutput = string.Empty;
             if (mProcess != null)
             {
@@ -94,7 +93,7 @@ namespace Selbedex.AdvInstExtUtils.AICommands
 
         public int ExecuteIgnoreOutput()
         {
-            int ExitCode = -10000;
+            int ExitCode = AdvInstConsts.GenericError;
             if (mProcess != null)
             {
                 Monitor.Enter(SyncObject);
@@ -246,8 +245,8 @@ namespace Selbedex.AdvInstExtUtils.AICommands
 
         public int RunProcessAndWait()
         {
-            // This returns -1 when a run is already in progress, and -10000 when the process could
-            // not be started.
+            // This returns -1 when a run is already in progress, and AdvInstConsts.GenericError when
+            // the process could not be started.
             int ExitCode = -1;
             if (!mRunning)
             {
