@@ -223,7 +223,7 @@ namespace Selbedex.AdvInstExtUtils
         // "Version=10.0.17134.0", gives the SDK folder.
         if (evaluatedInclude.StartsWith("WindowsDesktop"))
         {
-          var itemSplitted = evaluatedInclude.Split(',').Select<string, string>(t => t.Trim());
+          var itemSplitted = evaluatedInclude.Split(',').Select(t => t.Trim());
 
           if (itemSplitted.Count() >= 2)
           {

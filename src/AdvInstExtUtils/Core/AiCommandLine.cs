@@ -275,7 +275,7 @@ namespace Selbedex.AdvInstExtUtils.Core
         {
             // BUILD_ARG has a leading space: "ListFiles" with build "Rel" becomes "ListFiles
             // -buildname Rel".
-            return aCommand + string.Format(BUILD_ARG, aBuildName); ;
+            return aCommand + string.Format(BUILD_ARG, aBuildName);
         }
         
         private Dictionary<string, Action<RawBuildData, string>> GetReadBuildsCommands(string aBuildName, int aBuildType)
@@ -325,14 +325,7 @@ namespace Selbedex.AdvInstExtUtils.Core
         /// <returns></returns>
         public string GetSupportedLanguages()
         {
-            try
-            {
-                return GetCommandOutput(CMD_LIST_LANGUAGES);
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            return GetCommandOutput(CMD_LIST_LANGUAGES);
 
         }
 
