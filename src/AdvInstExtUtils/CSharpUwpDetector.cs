@@ -76,15 +76,15 @@ namespace Selbedex.AdvInstExtUtils
                 && projectTypes.EvaluatedValue.Contains(kUniversalWindowsClassLibraryProjType))
               {
                 bool isRelease = String.Compare(prjRefItem.GetMetadata("Configuration"), "Release",true) == 0;
-                var targetpath = targetPath.ItemSpec;
+                var originalTargetPath = targetPath.ItemSpec;
                 var detectionTargetDir = String.Empty;
 
                 // Release uses the existing ilc folder as is. Debug builds a fresh advinst folder
                 // from copies of the outputs.
                 if (isRelease)
                 {
-                  detectionTargetDir = Path.Combine(Path.GetDirectoryName(targetpath), kIlcFolder);
-                  var ilcExePath = Path.Combine(detectionTargetDir, Path.GetFileName(targetpath));
+                  detectionTargetDir = Path.Combine(Path.GetDirectoryName(originalTargetPath), kIlcFolder);
+                  var ilcExePath = Path.Combine(detectionTargetDir, Path.GetFileName(originalTargetPath));
 
                   if (Directory.Exists(detectionTargetDir) && File.Exists(ilcExePath))
                   {
@@ -99,7 +99,7 @@ namespace Selbedex.AdvInstExtUtils
                 }
                 else
                 {
-                  detectionTargetDir = Path.Combine(Path.GetDirectoryName(targetpath), kAdvinstFolder);
+                  detectionTargetDir = Path.Combine(Path.GetDirectoryName(originalTargetPath), kAdvinstFolder);
 
                   if (Directory.Exists(detectionTargetDir))
                   {
@@ -110,7 +110,7 @@ namespace Selbedex.AdvInstExtUtils
 
                   Directory.CreateDirectory(detectionTargetDir);
 
-                  string newTargetPath = CollectTargetPath(targetpath, detectionTargetDir);
+                  string newTargetPath = CollectTargetPath(originalTargetPath, detectionTargetDir);
 
                   if (newTargetPath == null)
                   {
@@ -121,7 +121,7 @@ namespace Selbedex.AdvInstExtUtils
                   targetPath.ItemSpec = newTargetPath;
 
                   // copy build related output files
-                  CollectDebugBuildFiles(targetpath, detectionTargetDir);
+                  CollectDebugBuildFiles(originalTargetPath, detectionTargetDir);
 
                   // copy content files
                   CollectContentFiles(project.FullPath, detectionTargetDir);
@@ -134,22 +134,22 @@ namespace Selbedex.AdvInstExtUtils
                 // there decides the groups.
                 var outputFiles = Directory.EnumerateFiles(detectionTargetDir, "*.*", SearchOption.AllDirectories);
 
-                string projectFileName = Path.GetFileNameWithoutExtension(targetpath);
+                string projectFileName = Path.GetFileNameWithoutExtension(originalTargetPath);
 
-                foreach (var achievedFile in outputFiles)
+                foreach (var outputFile in outputFiles)
                 {
-                  if (IgnoreFile(achievedFile, isRelease))
+                  if (IgnoreFile(outputFile, isRelease))
                     continue;
 
-                  string extension = Path.GetExtension(achievedFile).ToLowerInvariant();
+                  string extension = Path.GetExtension(outputFile).ToLowerInvariant();
                   string targetGroup = String.Empty;
 
                   if (kSymbolFiles.Contains(extension))
                   {
                     targetGroup = "SymbolsOutput";
                   }
-                  else if (Path.GetDirectoryName(achievedFile) == detectionTargetDir
-                    && projectFileName == Path.GetFileNameWithoutExtension(achievedFile))
+                  else if (Path.GetDirectoryName(outputFile) == detectionTargetDir
+                    && projectFileName == Path.GetFileNameWithoutExtension(outputFile))
                   {
                     targetGroup = "PrimaryOutput";
                   }
@@ -163,7 +163,7 @@ namespace Selbedex.AdvInstExtUtils
                   }
 
                   outputs.Add(
-                      new TaskItem(achievedFile, new Dictionary<String, String>
+                      new TaskItem(outputFile, new Dictionary<String, String>
                       {
                               { "OutputGroup", targetGroup },
                               { "ProjectGuid", prjRefItem.GetMetadata("Project") },

@@ -64,8 +64,8 @@ namespace Selbedex.AdvInstExtUtils
                 if(string.Equals(propVal, "true", StringComparison.InvariantCultureIgnoreCase))
                 {
                     // For example, bin\Lib.dll gives bin\Lib.tlb.
-                    string dirName = Path.GetFileNameWithoutExtension(targetPath.ItemSpec);
-                    string filename = dirName + ".tlb";
+                    string targetName = Path.GetFileNameWithoutExtension(targetPath.ItemSpec);
+                    string filename = targetName + ".tlb";
                     string tlbOutput = Path.Combine(Path.GetDirectoryName(targetPath.ItemSpec), filename);
                     TaskItem newItem = new TaskItem(tlbOutput);
                     newItem.SetMetadata("OutputGroup", "ComTypeLibraryOutput");

@@ -21,7 +21,7 @@ namespace Selbedex.AdvInstExtUtils
 
         public override bool Execute()
         {
-            List<ITaskItem> targetToPayloadItems = new List<ITaskItem>();
+            List<ITaskItem> resolvedItems = new List<ITaskItem>();
 
             // Throws on a second TargetPath item with the same project GUID. It also throws later
             // if a targeted output has no TargetPath entry for its GUID.
@@ -69,10 +69,10 @@ namespace Selbedex.AdvInstExtUtils
                     // project info.
                     item.CopyMetadataTo(clone);
                 }
-                targetToPayloadItems.Add(clone);
+                resolvedItems.Add(clone);
             }
 
-            ResolvedOutputs = targetToPayloadItems.ToArray();
+            ResolvedOutputs = resolvedItems.ToArray();
             return true;
         }
     }
