@@ -198,18 +198,18 @@ namespace Selbedex.AdvInstExtUtils
         // single named one.
         string cfgToSetOutputDir = configuration == AdvInstConsts.DefaultCfgName ? string.Empty : configuration;
 
-        string setOuputLocStatement = string.Format(AdvInstConsts.AdvinstSetOutputCmd,
+        string setOutputLocStatement = string.Format(AdvInstConsts.AdvinstSetOutputCmd,
             cfgToSetOutputDir, aOutputDir);
-        aCmdLines.Add(setOuputLocStatement);
+        aCmdLines.Add(setOutputLocStatement);
       }
 
       // set package name
       if (!string.IsNullOrEmpty(aPackageName))
       {
-        string cfgToSetOutputDir = configuration == AdvInstConsts.DefaultCfgName ? string.Empty : configuration;
+        string cfgToSetPackageName = configuration == AdvInstConsts.DefaultCfgName ? string.Empty : configuration;
 
         string setPackageName = string.Format(AdvInstConsts.AdvinstSetPackageNameCmd,
-            aPackageName, cfgToSetOutputDir);
+            aPackageName, cfgToSetPackageName);
         aCmdLines.Add(setPackageName);
       }
 

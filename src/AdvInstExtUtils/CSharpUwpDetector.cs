@@ -52,7 +52,7 @@ namespace Selbedex.AdvInstExtUtils
     public override bool Execute()
     {
       List<ITaskItem> outputs = new List<ITaskItem>();
-      List<ITaskItem> detectedprojectsReferences = new List<ITaskItem>();
+      List<ITaskItem> detectedProjectsReferences = new List<ITaskItem>();
       List<ITaskItem> targetPaths = new List<ITaskItem>();
 
       foreach (var prjRefItem in ProjectsReferences)
@@ -174,7 +174,7 @@ namespace Selbedex.AdvInstExtUtils
                   );
                 }
 
-                detectedprojectsReferences.Add(prjRefItem);
+                detectedProjectsReferences.Add(prjRefItem);
                 targetPaths.Add(
                     new TaskItem(targetPath.ItemSpec, new Dictionary<String, String>
                     {
@@ -191,7 +191,7 @@ namespace Selbedex.AdvInstExtUtils
       }
 
       Outputs = outputs.ToArray();
-      DetectedProjectsReferences = detectedprojectsReferences.ToArray();
+      DetectedProjectsReferences = detectedProjectsReferences.ToArray();
       TargetPaths = targetPaths.ToArray();
 
       return true;

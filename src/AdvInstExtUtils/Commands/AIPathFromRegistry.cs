@@ -72,15 +72,15 @@ namespace Selbedex.AdvInstExtUtils.Commands
                     {
                         // A value name that is not a valid version gives null and is skipped.
                         System.Version currentVersion = GetFullyDefinedVersion(subKeyName);
-                        object avdInstRootPathValue = AdvInstPathKey.GetValue(subKeyName);
-                        string avdInstRootPath = avdInstRootPathValue != null ? avdInstRootPathValue.ToString() : string.Empty;
+                        object advInstRootPathValue = AdvInstPathKey.GetValue(subKeyName);
+                        string advInstRootPath = advInstRootPathValue != null ? advInstRootPathValue.ToString() : string.Empty;
 
                         // Versions whose directory is missing are skipped, so a newer version that
                         // has been uninstalled cannot shadow an older one that still exists.
-                        if (currentVersion > latestVersion && Directory.Exists(avdInstRootPath))
+                        if (currentVersion > latestVersion && Directory.Exists(advInstRootPath))
                         {
                             latestVersion = currentVersion;
-                            AdvinstRootPath = avdInstRootPath;
+                            AdvinstRootPath = advInstRootPath;
                         }
                     }
                 }
@@ -286,25 +286,25 @@ namespace Selbedex.AdvInstExtUtils.Commands
         {
             // The default Version is 0.0, which does not match any padded registered version, so
             // GetRootPath falls back to the latest install.
-            var mAIVersion = new System.Version();
+            var aipVersion = new System.Version();
             using (XmlReader Reader = XmlReader.Create(aAipFile))
             {
                 if (!Reader.ReadToFollowing("DOCUMENT"))
                 {
-                    return mAIVersion;
+                    return aipVersion;
                 }
 
                 string version = Reader.GetAttribute("version");
                 if (version == null)
                 {
-                    return mAIVersion;
+                    return aipVersion;
                 }
 
                 // A version attribute that does not parse throws here.
-                mAIVersion = new System.Version(version);
+                aipVersion = new System.Version(version);
             }
 
-            return GetFullyDefinedVersion(mAIVersion);
+            return GetFullyDefinedVersion(aipVersion);
         }
 
         private static string GetRootPath(System.Version aVersion)
