@@ -174,7 +174,7 @@ namespace Selbedex.AdvInstExtUtils
                     msbuildInvoker.Targets = new string[] { kRestoreTarget, kPublishTarget };
                     msbuildInvoker.Projects = new ITaskItem[] { item };
                     string configProp = "Configuration=" + config;
-                    string publishProfileFileProp = "PublishProfileFullPath=" + tempPublishFileName;
+                    string publishProfileFileProp = kPublishProfileProp + "=" + tempPublishFileName;
                     msbuildInvoker.Properties = new string[] { configProp, publishProfileFileProp };
                     // A failed publish throws instead of returning false, so the build stops on
                     // this project.

@@ -42,7 +42,7 @@ namespace Selbedex.AdvInstExtUtils.Commands
                         return string.Empty;
                     }
 
-                    object AIPathValue = AdvancedInstallerKey.GetValue("Advanced Installer Path");
+                    object AIPathValue = AdvancedInstallerKey.GetValue(AdvInstConsts.AiPathLatest);
                     if (AIPathValue == null)
                     {
                         return string.Empty;
