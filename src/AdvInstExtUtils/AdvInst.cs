@@ -168,7 +168,7 @@ namespace Selbedex.AdvInstExtUtils
           if (group.Key == AdvInstConsts.OutputGrpPublish && mProjectTargetPaths.ContainsKey(project.Id)) //when publish profiles are enabled we need to use the vs PrimaryOutput not the PublishedOutput
           {
             string targetFilename = Path.GetFileNameWithoutExtension(mProjectTargetPaths[project.Id]);
-            string primaryOutput = group.Value.FirstOrDefault(file => { return string.Equals(Path.GetFileNameWithoutExtension(file), targetFilename, StringComparison.InvariantCultureIgnoreCase); });
+            string primaryOutput = group.Value.FirstOrDefault(file => string.Equals(Path.GetFileNameWithoutExtension(file), targetFilename, StringComparison.InvariantCultureIgnoreCase));
             if (primaryOutput != null)
             {
               var serializedOutputFile = SerializeOutputFiles(new List<string> { primaryOutput });

@@ -35,8 +35,6 @@ namespace Selbedex.AdvInstExtUtils
     public AiCommandLineException(string aAiPath, int aReturnCode, string aOutputMsg, string aCommand, string aAipFilePath = "")
         : this(aAiPath, aReturnCode, aOutputMsg, new List<string>() { aCommand }, aAipFilePath)
     {
-      // This assignment repeats what the chained constructor already set.
-      mReturnCode = aReturnCode;
     }
 
     private AiCommandLineException(string aMessage)

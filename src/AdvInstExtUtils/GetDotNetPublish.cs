@@ -268,10 +268,10 @@ namespace Selbedex.AdvInstExtUtils
         {
             // Each flag becomes "True" or "False", compared without regard to case; an empty or
             // missing value gives "False".
-            string selfContained = ((string.Compare(aProfile.SelfContained, true.ToString(), true) == 0).ToString());
-            string publishSingleFile = ((string.Compare(aProfile.PublishSingleFile, true.ToString(), true) == 0).ToString());
-            string publishReadyToRun = ((string.Compare(aProfile.PublishReadyToRun, true.ToString(), true) == 0).ToString());
-            string publishTrimmed = ((string.Compare(aProfile.PublishTrimmed, true.ToString(), true) == 0).ToString());
+            string selfContained = (string.Compare(aProfile.SelfContained, true.ToString(), true) == 0).ToString();
+            string publishSingleFile = (string.Compare(aProfile.PublishSingleFile, true.ToString(), true) == 0).ToString();
+            string publishReadyToRun = (string.Compare(aProfile.PublishReadyToRun, true.ToString(), true) == 0).ToString();
+            string publishTrimmed = (string.Compare(aProfile.PublishTrimmed, true.ToString(), true) == 0).ToString();
 
             Project project = MSBuildOutputsManager.GetProjectFromFile(aProjectPath);
 

@@ -147,9 +147,7 @@ namespace Selbedex.AdvInstExtUtils.AICommands
 
         public static string GetRootPathBasedOnAip(string aAipFile)
         {
-            Version aipVersion = GetAdvinstVerFromAip(aAipFile);
-            string rootPath = GetRootPath(aipVersion);
-            return rootPath;
+            return GetRootPath(GetAdvinstVerFromAip(aAipFile));
         }
 
         public static string GetExePathBasedOnAip(string aAipFile)
