@@ -38,7 +38,7 @@ namespace Selbedex.AdvInstExtUtils.Core
             List<string> aBuildNames);
 
         /// <summary>
-        /// The returned string is empty in AiCom, and aDoRebuild is ignored there.
+        /// The returned string is empty in AiCom.
         /// </summary>
         string ExecuteTasks(List<AdvInstVsProject> aVsProjects, string aAipFilePath, string aBuildName,
             string aOutputDir, bool aDoRebuild);
